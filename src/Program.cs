@@ -1,0 +1,49 @@
+/*
+ * Allows only one running copy. The first process owns a named mutex and runs the main window. A
+ * later launch instead looks for a top-level window whose title is exactly the base title, shows
+ * it, brings it to the front and exits.
+ */
+using System;
+using System.Threading;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace TorlaNia
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            bool createdNew;
+            // The using block holds the mutex for the whole message loop, so later launches get
+            // createdNew false until this process ends.
+            using (Mutex mutex = new Mutex(true, "TorlaNiaDesktopApp", out createdNew))
+            {
+                if (!createdNew)
+                {
+                    IntPtr h = NativeFind.FindWindow(null, "TorlaNia");
+                    if (h != IntPtr.Zero)
+                    {
+                        NativeFind.ShowWindow(h, 9);
+                        NativeFind.SetForegroundWindow(h);
+                    }
+                    return;
+                }
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Application.Run(new MainForm());
+            }
+        }
+    }
+
+    static class NativeFind
+    {
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        public static extern IntPtr FindWindow(string cls, string title);
+        [DllImport("user32.dll")]
+        public static extern bool ShowWindow(IntPtr h, int cmd);
+        [DllImport("user32.dll")]
+        public static extern bool SetForegroundWindow(IntPtr h);
+    }
+}
