@@ -1,9 +1,10 @@
 /*
  * Allows only one running copy. The first process owns a named mutex and runs the main window. A
- * later launch instead looks for a top-level window whose title is exactly the base title, shows
- * it, brings it to the front and exits.
+ * later launch instead looks for the main window of the running copy (its title follows the page),
+ * shows it, brings it to the front and exits.
  */
 using System;
+using System.Diagnostics;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -22,7 +23,10 @@ namespace TorlaNia
             {
                 if (!createdNew)
                 {
-                    IntPtr h = NativeFind.FindWindow(null, "TorlaNia");
+                    IntPtr h = IntPtr.Zero;
+                    Process self = Process.GetCurrentProcess();
+                    foreach (Process p in Process.GetProcessesByName(self.ProcessName))
+                        if (p.Id != self.Id && p.MainWindowHandle != IntPtr.Zero) h = p.MainWindowHandle;
                     if (h != IntPtr.Zero)
                     {
                         NativeFind.ShowWindow(h, 9);
@@ -39,8 +43,6 @@ namespace TorlaNia
 
     static class NativeFind
     {
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        public static extern IntPtr FindWindow(string cls, string title);
         [DllImport("user32.dll")]
         public static extern bool ShowWindow(IntPtr h, int cmd);
         [DllImport("user32.dll")]
