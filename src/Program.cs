@@ -29,8 +29,8 @@ namespace TorlaNia
                         if (p.Id != self.Id && p.MainWindowHandle != IntPtr.Zero) h = p.MainWindowHandle;
                     if (h != IntPtr.Zero)
                     {
-                        NativeFind.ShowWindow(h, 9);
-                        NativeFind.SetForegroundWindow(h);
+                        NativeMethods.ShowWindow(h, 9);
+                        NativeMethods.SetForegroundWindow(h);
                     }
                     return;
                 }
@@ -41,7 +41,7 @@ namespace TorlaNia
         }
     }
 
-    static class NativeFind
+    static class NativeMethods
     {
         [DllImport("user32.dll")]
         public static extern bool ShowWindow(IntPtr h, int cmd);
