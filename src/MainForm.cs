@@ -61,7 +61,7 @@ namespace TorlaNia
             {
                 Directory.CreateDirectory(dataDir);
                 var env = await CoreWebView2Environment.CreateAsync(null,
-                    System.IO.Path.Combine(dataDir, "WebView2"), null);
+                    Path.Combine(dataDir, "WebView2"), null);
                 await web.EnsureCoreWebView2Async(env);
             }
             catch (Exception)
