@@ -174,7 +174,7 @@ namespace TorlaNia
                     if (sc.WorkingArea.IntersectsWith(r)) onScreen = true;
                 // Saved bounds are used only if they overlap a current screen and meet the minimum
                 // size, so a removed monitor cannot strand the window.
-                if (onScreen && r.Width >= 400 && r.Height >= 500) { this.Location = r.Location; this.Size = r.Size; }
+                if (onScreen && r.Width >= this.MinimumSize.Width && r.Height >= this.MinimumSize.Height) { this.Location = r.Location; this.Size = r.Size; }
                 if (p.Length > 4 && p[4] == "max") this.WindowState = FormWindowState.Maximized;
             }
             catch {}
